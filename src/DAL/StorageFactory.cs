@@ -1,13 +1,16 @@
 using System;
+using System.Data.Entity.Infrastructure;
 using System.Data.Entity.SqlServerCompact;
+using System.Data.SqlServerCe;
 using Brarovo.Front.Api.EfstaEs.DAL.Entities;
 using Brarovo.Front.Api.EfstaEs.DAL.Operations;
 
 namespace Brarovo.Front.Api.EfstaEs.DAL
 {
   /// <summary>
-  /// Registers the SQL Server Compact 4.0 provider so Entity Framework can open the .sdf file
-  /// without any provider entries in app config.
+  /// Registers the SQL Server Compact 4.0 provider services, its provider factory and a connection
+  /// factory for it, so Entity Framework opens the context's .sdf connection string with that
+  /// provider without any provider entries in app config.
   /// </summary>
   internal class DBContextConfig : System.Data.Entity.DbConfiguration
   {
@@ -15,6 +18,8 @@ namespace Brarovo.Front.Api.EfstaEs.DAL
       : base()
     {
       SetProviderServices("System.Data.SqlServerCe.4.0", SqlCeProviderServices.Instance);
+      SetProviderFactory("System.Data.SqlServerCe.4.0", SqlCeProviderFactory.Instance);
+      SetDefaultConnectionFactory(new SqlCeConnectionFactory("System.Data.SqlServerCe.4.0"));
     }
   }
 

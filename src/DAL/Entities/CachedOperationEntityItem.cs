@@ -2,6 +2,12 @@ using System.ComponentModel.DataAnnotations;
 
 namespace Brarovo.Front.Api.EfstaEs.DAL.Entities
 {
+  public enum CachedOperationType
+  {
+    Audit,
+    Configuration
+  }
+
   /// <summary>
   /// Represents an operation that was cached.
   /// </summary>

@@ -7,12 +7,6 @@ using System.ComponentModel.DataAnnotations;
 
 namespace Brarovo.Front.Api.EfstaEs.DAL.Entities
 {
-    public enum CachedOperationType
-    {
-        Audit,
-        Configuration
-    }
-
     internal class CachedOperationEntityItem
     {
         [Key]

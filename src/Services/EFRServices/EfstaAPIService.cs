@@ -205,8 +205,8 @@ namespace Brarovo.Front.Api.EfstaEs.Services.EFRServices
         /// <param name="result">result of the operation</param>
         public void CheckError(Result result)
         {
-            // Any code other than Successful is turned into a DeviceException.
-            if (result.ResultCode != ResultCode.Successful)
+            // Any code other than OK is turned into a DeviceException.
+            if (result.ResultCode != ResultCode.OK)
             {
                 // The message is chosen in order. First UserMessage. Then the text after the last
                 // '#' in the first debug line containing the error code. Then a generic resource

@@ -39,7 +39,7 @@ namespace Brarovo.Front.Api.EfstaEs.Services.FormatDocument
         /// </summary>
         public void SaveDocumentToBillRegisteredEvent(BillTask billTask, Document document)
         {
-            BillRegisteredXElement.TryAdd(billTask.OrderId.ToString().ToLower(), document);
+            BillRegisteredXElement.TryAdd(billTask.OrderId.ToString().ToLower(), document.Markup);
             BillRegisteredEvents.GetOrAdd(billTask.OrderId.ToString().ToLower(), _ =>
             {
                 return new ManualResetEvent(false);

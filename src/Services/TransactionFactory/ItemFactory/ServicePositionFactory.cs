@@ -25,7 +25,7 @@ namespace Brarovo.Front.Api.EfstaEs.Services.TransactionFactory.ItemFactory
                 {
                     Type = PositionType.Pos,
                     Description = item.Service.Name,
-                    Amount = item.Price.ToMoneyString(),
+                    Amount = item.ResultSum.ToMoneyString(),
                     Quantity = (item.ResultSum / item.Price).ToQuantityString(),
                     QuantityUnit = item.Service.MeasuringUnit.Name,
                     Price = item.Price.ToMoneyString(),
