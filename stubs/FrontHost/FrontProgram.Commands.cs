@@ -62,7 +62,7 @@ namespace FrontHost
   wait <seconds>                          let time pass
   quit                                    unload the plug-in and leave";
 
-        private readonly List<Order> orders = new List<Order>();
+        internal readonly List<Order> orders = new List<Order>();
         private Order currentOrder;
         private CafeSession session;
         private int lastShiftNumber;
