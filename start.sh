@@ -4,7 +4,6 @@
 # Options go on to the front program stand-in, e.g. --terminal "Till 2" for the second terminal.
 set -euo pipefail
 cd "$(dirname "$0")"
-export MONO_IOMAP=all
 port=${EFR_PORT:-5618}
 dotnet build EfstaEs.sln -nologo -v q >&2
 if [ "${START_EFR:-yes}" != no ]; then

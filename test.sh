@@ -2,7 +2,6 @@
 # Builds every project of the solution and runs the tests under Mono; ends with "N passed, N failed".
 set -uo pipefail
 cd "$(dirname "$0")"
-export MONO_IOMAP=all
 dotnet build EfstaEs.sln -nologo -v q || exit 1
 log=$(mktemp)
 dotnet test tests/EfstaEs.Tests.csproj --no-build -nologo 2>&1 | tee "$log"

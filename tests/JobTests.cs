@@ -191,7 +191,7 @@ namespace EfstaEs.Tests
         {
             var n = f.Efr.Journal.Count;
             var output = f.Run("order new 4", "add Paella", "add Bread", "send", "add Wine", "delete item 3",
-                "delete item 2 Waste", "bill", "bill cancel", "split", "delete order");
+                "delete item 2", "bill", "bill cancel", "split", "delete order");
 
             Assert.Equal(new[] { 323, 323, 324, 320, 320 }, f.Audits(n).Select(a => (int)a["Code"]));
             Assert.Contains("bill cheque point of sale: Till 1 (Fiscal register 1)", output);

@@ -12,10 +12,7 @@ namespace Brarovo.Front.Api.Attributes
     {
         public PluginLicenseModuleIdAttribute(int moduleId)
         {
-            ModuleId = moduleId;
         }
-
-        public int ModuleId { get; }
     }
 }
 
@@ -37,10 +34,7 @@ namespace Brarovo.Front.Api.Exceptions
         public PaymentActionFailedException(string message, bool canRetry = true)
             : base(message)
         {
-            CanRetry = canRetry;
         }
-
-        public bool CanRetry { get; }
     }
 
     public class ExternalOperationFailedException : Exception

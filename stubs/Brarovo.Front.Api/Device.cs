@@ -99,7 +99,6 @@ namespace Brarovo.Front.Api.Data.Device.Results
 
     public class SupportedCommand
     {
-        public string Name { get; set; }
     }
 
     public class QueryInfoResult
@@ -122,15 +121,11 @@ namespace Brarovo.Front.Api.Data.Device.Results
         public FiscalRegisterTaxItem(string taxId, bool isEnabled, bool isDefault, decimal taxPercent, string taxName)
         {
             TaxId = taxId;
-            IsEnabled = isEnabled;
-            IsDefault = isDefault;
             TaxPercent = taxPercent;
             TaxName = taxName;
         }
 
         public string TaxId { get; }
-        public bool IsEnabled { get; }
-        public bool IsDefault { get; }
         public decimal TaxPercent { get; }
         public string TaxName { get; }
     }

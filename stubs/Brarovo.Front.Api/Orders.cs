@@ -81,7 +81,6 @@ namespace Brarovo.Front.Api.Data.Orders
 
     public interface IDeletionMethod
     {
-        string Name { get; }
     }
 }
 
@@ -89,7 +88,6 @@ namespace Brarovo.Front.Api.Data.Assortment
 {
     public interface IProduct
     {
-        Guid Id { get; }
         string Number { get; }
         string Name { get; }
         decimal Price { get; }
@@ -120,7 +118,6 @@ namespace Brarovo.Front.Api.Data.Payments
 
     public interface IPaymentType
     {
-        Guid Id { get; }
         string Name { get; }
         PaymentTypeKind Kind { get; }
     }
@@ -142,10 +139,8 @@ namespace Brarovo.Front.Api.Data.Common
         public ExternalDataItem(string value, bool isPublic)
         {
             Value = value;
-            IsPublic = isPublic;
         }
 
         public string Value { get; }
-        public bool IsPublic { get; }
     }
 }

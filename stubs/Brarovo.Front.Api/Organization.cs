@@ -64,7 +64,6 @@ namespace Brarovo.Front.Api.Data.Organization.Sections
 {
     public interface IRestaurantSection
     {
-        string Name { get; }
         IReadOnlyCollection<ITable> Tables { get; }
     }
 
@@ -78,7 +77,6 @@ namespace Brarovo.Front.Api.Data.Security
 {
     public interface IUser
     {
-        Guid Id { get; }
         string Name { get; }
         string Code { get; }
         string TaxpayerId { get; }
@@ -89,6 +87,5 @@ namespace Brarovo.Front.Api.Data.Security
     /// </summary>
     public interface IAuthCredentials
     {
-        IUser User { get; }
     }
 }

@@ -41,7 +41,7 @@ namespace FrontHost
   service <product> [qty]                 service item
   tips <sum>                              tips left with the order
   send                                    send the order to the kitchen (its items are printed)
-  delete item <n> [<deletion method>]     delete the n-th item of the order
+  delete item <n>                         delete the n-th item of the order
   delete order | split                    delete / split the order by cash registers
   bill | bill cancel                      print / cancel the guest bill
   pay [cash=<sum>] [card=<sum>] [name=<text>] [nif=<text>] [address=..] [city=..] [zip=..] [country=..] [prepayment]
@@ -55,7 +55,7 @@ namespace FrontHost
                                           ZipCode, Country, DepartmentCode, RegistrationNumber, AccountingReasonCode)
   terminal name <value>                   rename this terminal
   culture [<culture> [<ui culture>]]      change the culture (none: the terminal's)
-  device info|status|data|query|params|stop|start
+  device info|status|data|query|params|stop|start|remove
   device set <setting> <value>            change a device setting (Host, Port, MaxCachePaymentSum, HeaderLogoPath,
                                           FooterLogoPath, PrintReceiptTemplate, GuestBillPrintTimeout)
   buttons | press <n>                     the plug-in's buttons / press one
@@ -181,7 +181,7 @@ namespace FrontHost
                 case "shift":
                     if (session != null)
                         throw new InvalidOperationException($"Shift #{session.Number} is open.");
-                    WriteResult(device.DoOpenSession(new OpenSessionTask(), Cashier(), this));
+                    WriteResult(CashRegister.DoOpenSession(new OpenSessionTask(), Cashier(), this));
                     session = new CafeSession { Number = ++lastShiftNumber, OpenTime = DateTime.Now, CashRegister = terminal.CashRegister };
                     Write($"[front] shift #{session.Number} opened");
                     break;
@@ -236,31 +236,31 @@ namespace FrontHost
                     Pay(args);
                     break;
                 case "retry":
-                    WriteResult(device.DoCheque(lastCheque.Task ?? throw new InvalidOperationException("No cheque yet."), this, lastCheque.Context, this));
+                    WriteResult(CashRegister.DoCheque(lastCheque.Task ?? throw new InvalidOperationException("No cheque yet."), this, lastCheque.Context, this));
                     break;
                 case "refund":
                     Refund(int.Parse(Arg(args, 0)));
                     break;
                 case "payin":
                     RequireShift();
-                    WriteResult(device.DoPayIn(new PayInTask { Sum = Number(Arg(args, 0)) }, Cashier(), this));
+                    WriteResult(CashRegister.DoPayIn(new PayInTask { Sum = Number(Arg(args, 0)) }, Cashier(), this));
                     break;
                 case "payout":
                     RequireShift();
-                    WriteResult(device.DoPayOut(new PayOutTask { Sum = Number(Arg(args, 0)) }, Cashier(), this));
+                    WriteResult(CashRegister.DoPayOut(new PayOutTask { Sum = Number(Arg(args, 0)) }, Cashier(), this));
                     break;
                 case "xreport":
                     RequireShift();
-                    WriteResult(device.DoXReport(new XReportTask(), Cashier(), this));
+                    WriteResult(CashRegister.DoXReport(new XReportTask(), Cashier(), this));
                     break;
                 case "zreport":
                     RequireShift();
-                    WriteResult(device.DoZReport(session, new ZReportTask(), Cashier(), this));
+                    WriteResult(CashRegister.DoZReport(session, new ZReportTask(), Cashier(), this));
                     Write($"[front] shift #{session.Number} closed");
                     session = null;
                     break;
                 case "drawer":
-                    device.OpenDrawer(Cashier(), this);
+                    CashRegister.OpenDrawer(Cashier(), this);
                     break;
                 case "restaurant":
                     var property = typeof(Restaurant).GetProperties()
@@ -281,7 +281,7 @@ namespace FrontHost
                     Write($"[front] culture {CultureInfo.CurrentCulture.Name}, UI culture {CultureInfo.CurrentUICulture.Name}");
                     break;
                 case "device":
-                    Device(args);
+                    DeviceCommand(args);
                     break;
                 case "buttons":
                     for (var i = 0; i < buttons.Count; i++)
@@ -362,7 +362,7 @@ namespace FrontHost
             IReadOnlyCollection<Brarovo.Front.Api.Data.Orders.IOrderRootItem> deleted = new[] { item };
             var noModifiers = new Brarovo.Front.Api.Data.Orders.IOrderModifierItem[0];
             if (item.Printed)
-                beforeDeletePrintedItems.OnNext((order, deleted, noModifiers, new DeletionMethod { Name = args.Count > 2 ? args[2] : "Write-off" }, currentUser, this));
+                beforeDeletePrintedItems.OnNext((order, deleted, noModifiers, new DeletionMethod(), currentUser, this));
             else
                 beforeDeleteNonPrintedItems.OnNext((order, deleted, noModifiers, currentUser, this));
             order.ItemList.Remove(item);
@@ -408,7 +408,7 @@ namespace FrontHost
             };
             if (cancel)
             {
-                WriteResult(device.DoBillCheque(billTask, this));
+                WriteResult(CashRegister.DoBillCheque(billTask, this));
                 order.IsBilled = false;
                 orderBillCancelled.OnNext((order, currentUser));
                 Write($"[front] guest bill of order #{order.Number} cancelled");
@@ -423,7 +423,7 @@ namespace FrontHost
             var printing = Task.Run(() => Print(TryGetBillPrinter(section, true) ?? TryGetReceiptChequePrinter(true), GuestBill(order)));
             try
             {
-                WriteResult(device.DoBillCheque(billTask, this));
+                WriteResult(CashRegister.DoBillCheque(billTask, this));
                 order.IsBilled = true;
             }
             finally
@@ -544,7 +544,7 @@ namespace FrontHost
             foreach (var processor in chequeTaskProcessors.ToList())
                 processor.BeforeDoChequeAction(task, terminal.CashRegister, extensions, this);
             lastCheque = (task, new OperationDataContext());
-            WriteResult(device.DoCheque(task, this, lastCheque.Context, this));
+            WriteResult(CashRegister.DoCheque(task, this, lastCheque.Context, this));
         }
 
         /// <summary>
@@ -574,35 +574,40 @@ namespace FrontHost
             return sales;
         }
 
-        private void Device(List<string> args)
+        private void DeviceCommand(List<string> args)
         {
             switch (Arg(args, 0))
             {
                 case "info":
-                    var info = device.GetDeviceInfo();
-                    Write($"[device] {device.DeviceName} {info.State}: {info.Comment}");
+                    var info = CashRegister.GetDeviceInfo();
+                    Write($"[device] {CashRegister.DeviceName} {info.State}: {info.Comment}");
                     foreach (var setting in ((CashRegisterSettings)info.Settings).Settings)
                         Write($"  {setting.Name} = {(setting as DeviceStringSetting)?.Value ?? (setting as DeviceNumberSetting)?.Value?.ToString(CultureInfo.InvariantCulture)}");
                     break;
                 case "status":
-                    Write("[device] status " + JsonConvert.SerializeObject(device.GetCashRegisterStatus(new GetCashRegisterStatusTask())));
+                    Write("[device] status " + JsonConvert.SerializeObject(CashRegister.GetCashRegisterStatus(new GetCashRegisterStatusTask())));
                     break;
                 case "data":
-                    WriteResult(device.GetCashRegisterData());
+                    WriteResult(CashRegister.GetCashRegisterData());
                     break;
                 case "query":
-                    Write("[device] query info " + JsonConvert.SerializeObject(device.GetQueryInfo()));
+                    Write("[device] query info " + JsonConvert.SerializeObject(CashRegister.GetQueryInfo()));
                     break;
                 case "params":
-                    Write("[device] driver parameters " + JsonConvert.SerializeObject(device.GetCashRegisterDriverParameters()));
+                    Write("[device] driver parameters " + JsonConvert.SerializeObject(CashRegister.GetCashRegisterDriverParameters()));
                     break;
                 case "stop":
-                    device.Stop();
-                    Write($"[device] {device.GetDeviceInfo().State}");
+                    CashRegister.Stop();
+                    Write($"[device] {CashRegister.GetDeviceInfo().State}");
                     break;
                 case "start":
-                    device.Start();
-                    Write($"[device] {device.GetDeviceInfo().State}");
+                    CashRegister.Start();
+                    Write($"[device] {CashRegister.GetDeviceInfo().State}");
+                    break;
+                case "remove":
+                    CashRegister.RemoveDevice();
+                    Write($"[device] removed: {CashRegister.GetDeviceInfo().State}");
+                    device = null;
                     break;
                 case "set":
                     var settings = Copy(deviceSettings);
@@ -611,15 +616,15 @@ namespace FrontHost
                     Setup(settings);
                     break;
                 default:
-                    throw new ArgumentException("device info|status|data|query|params|stop|start|set");
+                    throw new ArgumentException("device info|status|data|query|params|stop|start|remove|set");
             }
         }
 
         private void Setup(CashRegisterSettings settings)
         {
-            device.Setup(settings);
+            CashRegister.Setup(settings);
             deviceSettings = settings;
-            Write($"[device] set up: {device.GetDeviceInfo().State}");
+            Write($"[device] set up: {CashRegister.GetDeviceInfo().State}");
         }
 
         private static void SetSetting(CashRegisterSettings settings, string name, string value)
@@ -646,6 +651,8 @@ namespace FrontHost
         }
 
         #endregion
+
+        private ICashRegister CashRegister => device ?? throw new InvalidOperationException("The device is removed.");
 
         private Order CurrentOrder() => currentOrder ?? throw new InvalidOperationException("Select an order first.");
 

@@ -143,7 +143,6 @@ namespace FrontHost
 
     internal sealed class Product : IProduct
     {
-        public Guid Id { get; } = Guid.NewGuid();
         public string Number { get; set; }
         public string Name { get; set; }
         public decimal Price { get; set; }
@@ -155,7 +154,6 @@ namespace FrontHost
 
     internal sealed class PaymentType : IPaymentType
     {
-        public Guid Id { get; } = Guid.NewGuid();
         public string Name { get; set; }
         public PaymentTypeKind Kind { get; set; }
         public string FiscalId { get; set; }
@@ -173,7 +171,6 @@ namespace FrontHost
         public string Name { get; set; }
         public string Code { get; set; }
         public string TaxpayerId { get; set; }
-        [JsonIgnore] IUser IAuthCredentials.User => this;
     }
 
     internal sealed class CafeSession : ICafeSession
@@ -280,6 +277,5 @@ namespace FrontHost
 
     internal sealed class DeletionMethod : IDeletionMethod
     {
-        public string Name { get; set; }
     }
 }
