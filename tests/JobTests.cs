@@ -50,7 +50,7 @@ namespace EfstaEs.Tests
             }
             finally
             {
-                f.Run("culture \"\"");
+                f.Run("culture");
             }
         }
 

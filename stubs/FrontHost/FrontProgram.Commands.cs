@@ -183,6 +183,8 @@ namespace FrontHost
                         throw new InvalidOperationException($"Shift #{session.Number} is open.");
                     WriteResult(CashRegister.DoOpenSession(new OpenSessionTask(), Cashier(), this));
                     session = new CafeSession { Number = ++lastShiftNumber, OpenTime = DateTime.Now, CashRegister = terminal.CashRegister };
+                    // Orders still open move on to the new shift.
+                    orders.Where(o => !o.IsPaid && !o.IsRefunded).ToList().ForEach(o => o.ShiftNumber = session.Number);
                     Write($"[front] shift #{session.Number} opened");
                     break;
                 case "order":

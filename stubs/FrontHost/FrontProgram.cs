@@ -43,6 +43,9 @@ namespace FrontHost
         private readonly TextWriter output;
         private readonly TextWriter logFile;
         private TextReader input = TextReader.Null;
+        /// <summary>The terminal's own cultures, those it started with.</summary>
+        private readonly CultureInfo culture = CultureInfo.CurrentCulture;
+        private readonly CultureInfo uiCulture = CultureInfo.CurrentUICulture;
         private HttpListener externalOperationsListener;
 
         private readonly List<ICashRegisterFactory> cashRegisterFactories = new List<ICashRegisterFactory>();
@@ -141,7 +144,7 @@ namespace FrontHost
         public ITerminal CurrentTerminal => terminal;
         public ITerminal GetHostTerminalFromDatabase() => terminal;
         public IHostTerminalSettings GetHostTerminalSettings() =>
-            new HostTerminalSettings { IsMainTerminal = terminal.IsMain, Culture = CultureInfo.CurrentCulture, UICulture = CultureInfo.CurrentUICulture };
+            new HostTerminalSettings { IsMainTerminal = terminal.IsMain, Culture = culture, UICulture = uiCulture };
         public IEnumerable<ITerminal> GetTerminalsGroupTerminals(ITerminalsGroup group) => seed.Terminals;
         public IEnumerable<IRestaurantSection> GetTerminalsGroupRestaurantSections(ITerminalsGroup group) => seed.Sections;
         public IEnumerable<IPointOfSale> GetHostTerminalPointsOfSale() =>
