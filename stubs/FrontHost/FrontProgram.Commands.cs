@@ -446,7 +446,7 @@ namespace FrontHost
                     new XElement("section", new XAttribute("name", "bill"), new XAttribute("data", order.Id),
                         new XElement("left", $"Guest bill, order #{order.Number}, table {order.Tables[0].Number}"),
                         order.ItemList.Select(i => new XElement("left", $"{i.Title}  {i.TotalSum:0.00}")),
-                        new XElement("f1", $"Total {order.ResultSum + order.DonationList.Sum(d => d.Sum):0.00}")),
+                        new XElement("f1", $"Total {order.DueSum:0.00}")),
                     new XElement("section", new XAttribute("name", "efsta_data")))
             };
         }
@@ -458,7 +458,7 @@ namespace FrontHost
             if (order.IsPaid)
                 throw new InvalidOperationException($"Order #{order.Number} is paid.");
             var options = args.Where(a => a.Contains("=")).ToDictionary(a => a.Split('=')[0].ToLowerInvariant(), a => a.Substring(a.IndexOf('=') + 1));
-            var due = order.ResultSum + order.DonationList.Sum(d => d.Sum);
+            var due = order.DueSum;
             var card = options.TryGetValue("card", out var cardText) ? Number(cardText) : 0;
             var cash = options.TryGetValue("cash", out var cashText) ? Number(cashText) : card == 0 ? due : 0;
             if (cash + card < due)

@@ -203,6 +203,8 @@ namespace FrontHost
         public IReadOnlyList<IPaymentItem> Payments => PaymentList;
         public IReadOnlyList<IPaymentItem> Donations => DonationList;
         public decimal ResultSum => ItemList.Sum(i => i.TotalSum);
+        /// <summary>What the guest pays: the items and the tips.</summary>
+        public decimal DueSum => ResultSum + DonationList.Sum(d => d.Sum);
     }
 
     /// <summary>
