@@ -201,6 +201,7 @@ namespace EfstaEs.Tests
         public void Job13_UsersAndRestaurantChangesReachTheEfr()
         {
             var n = f.Efr.Journal.Count;
+            var typed = new DateTime(DateTime.Now.Ticks / TimeSpan.TicksPerSecond * TimeSpan.TicksPerSecond);
             f.Run("logoff", "logon Luis", "logon Ana");
             try
             {
@@ -215,6 +216,7 @@ namespace EfstaEs.Tests
 
             Assert.Equal(new[] { "User Ana Logged Out", "User Luis Logged In", "User Luis Logged Out", "User Ana Logged In", "Store properties changed" },
                 f.Audits(n).Take(5).Select(a => (string)a["Dsc"]));
+            Assert.All(f.Audits(n), a => Assert.True((DateTime)a["D"] >= typed, $"{a["D"]} is before {typed}"));
         }
 
         [Fact]

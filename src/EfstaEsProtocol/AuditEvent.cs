@@ -17,9 +17,6 @@ namespace Brarovo.Front.Api.EfstaEs.EfstaEsProtocol
             Code = code;
             Title = title ?? throw new System.ArgumentNullException(nameof(title));
             Description = description ?? throw new System.ArgumentNullException(nameof(description));
-            // The timestamp is taken once, when the static fields initialise, so every use of an
-            // instance carries that same moment and not the time the event happened.
-            DateTime = System.DateTime.Now.ToSortableString();
         }
 
         internal int Code { get; }
@@ -27,7 +24,7 @@ namespace Brarovo.Front.Api.EfstaEs.EfstaEsProtocol
         internal string Title { get; }
 
         internal string Description { get; }
-        internal string DateTime { get; }
+        internal string DateTime => System.DateTime.Now.ToSortableString();
 
         internal static readonly AuditEvent PluginStarted =
             new AuditEvent(80, "Starting up the terminal, connecting, logging in", "EFSTA Plugin Started");
