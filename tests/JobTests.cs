@@ -85,13 +85,13 @@ namespace EfstaEs.Tests
             f.EnsureShift();
             var n = f.Efr.Journal.Count;
             var output = f.Run("order new 1", "add Coffee 2 +Milk", "compound Margherita Pepperoni 1 +Cheese",
-                "service Delivery 2", "tips 1.50", "pay cash=50 \"name=Ana Lopez\" nif=B12345674");
+                "service Delivery 2", "service Pickup", "tips 1.50", "pay cash=50 \"name=Ana Lopez\" nif=B12345674");
 
             var sale = f.Receipts(n).Single();
-            Assert.Equal(new[] { "Coffee", "Milk", "Margherita", "Pepperoni", "Cheese", "Delivery", "Tips" },
+            Assert.Equal(new[] { "Coffee", "Milk", "Margherita", "Pepperoni", "Cheese", "Delivery", "Pickup", "Tips" },
                 sale["PosA"].Select(p => (string)p["Dsc"]));
-            Assert.Equal("26.20", (string)sale["T"]);
-            Assert.Equal(new[] { "50.00", "-23.80" }, sale["PayA"].Select(p => (string)p["Amt"]));
+            Assert.Equal("19.70", (string)sale["T"]);
+            Assert.Equal(new[] { "50.00", "-30.30" }, sale["PayA"].Select(p => (string)p["Amt"]));
             Assert.Equal("B12345674", (string)sale["Ctm"]["TaxId"]);
             Assert.Contains("Original", output);
             Assert.Contains($"document {f.Answers(n).Single()["Fis"]["DN"]},", output);
@@ -115,6 +115,8 @@ namespace EfstaEs.Tests
             Assert.Equal(saleNumber, (string)refund["RFN"]);
             Assert.Equal("Wrong table", (string)refund["Rsn"]);
             Assert.Null(Storage.GetPaymentTransaction(order.Id));
+            // Paying the refunded order again answers with the register's data.
+            Assert.Contains("[result] cash", f.Run("pay"));
         }
 
         [Fact]

@@ -62,7 +62,7 @@ namespace EfstaEs.Tests
         {
             f.EnsureShift();
             var n = f.Efr.Journal.Count;
-            f.Run("order new 3", "add Coffee 2", "add Bread", "pay", "zreport", "shift open");
+            f.Run("order new 3", "add Coffee", "add Bread", "add Coffee 2", "pay", "zreport", "shift open");
             var order = f.LastOrder;
 
             f.Run($"refund {order.Number}", "Closed by mistake");
@@ -70,7 +70,7 @@ namespace EfstaEs.Tests
             var sale = f.Answers(n).First(a => a["ESR"]["PosA"] != null);
             var refund = f.Receipts(n).Last();
             Assert.Equal((string)sale["ESR"]["FN"], (string)refund["RFN"]);
-            Assert.Equal(new[] { "Coffee -3.60 -2.000", "Bread -1.20 -1.000" }, refund["PosA"].Select(p => $"{p["Dsc"]} {p["Amt"]} {p["Qty"]}"));
+            Assert.Equal(new[] { "Coffee -5.40 -3.000", "Bread -1.20 -1.000" }, refund["PosA"].Select(p => $"{p["Dsc"]} {p["Amt"]} {p["Qty"]}"));
             Assert.Null(DIContainer.Instance.GetService<IStorage>().GetPaymentTransaction(order.Id));
         }
 
@@ -182,6 +182,8 @@ namespace EfstaEs.Tests
                 DebugMessage = new List<string> { "11001#Debug", "20008#Incorrect sequence" }
             }));
             Assert.Equal("The data exchange with the EFR failed.", Message(new Result { ResultCode = ResultCode.NO }));
+            var codes = JsonWrapper.DeserializeFromJson<Result>("{\"RC\":\"BAD\",\"ErrorCode\":[\"20008\",\"20009\"],\"Warning\":[\"20008, 20009#Storage damaged\"]}");
+            Assert.Equal("Storage damaged", Message(codes));
             api.CheckError(new Result { ResultCode = ResultCode.OK, UserMessage = "Paper low" });
         }
 

@@ -95,9 +95,9 @@ namespace Brarovo.Front.Api.EfstaEs.CashRegister
                 if (printer != null)
                 {
                     PluginContext.Log.Info($"printing document: chequeTask.OrderId is {chequeTask.OrderId}");
-                    // The text after the cheque is put at the start of the markup. It is added
-                    // only when a printer exists and printing is switched on.
-                    document.Markup.AddFirst(chequeTask.TextAfterCheque.Markup.Elements());
+                    // The text after the cheque is put at the end of the markup. It is added only
+                    // when a printer exists and printing is switched on.
+                    document.Markup.Add(chequeTask.TextAfterCheque.Markup.Elements());
                     var user = PluginContext.Operations.GetUserById(chequeTask.CashierId);
                     PrintDocument(printer, document, user);
                 }
@@ -219,13 +219,13 @@ namespace Brarovo.Front.Api.EfstaEs.CashRegister
             CashRegisterResult result = null;
             var tmp = TransactionFactory.CreateOrderTransaction(chequeTask, order, Settings);
 
-            // When the same transaction point was already registered with payments, the method
-            // returns null and the caller receives a null result.
+            // When the same transaction point was already registered with payments, the current
+            // register data is returned.
             if (tmp.SimpleReceipt.TransactionPoint == enumerableTransactions?.FirstOrDefault()?.SimpleReceipt?.TransactionPoint && enumerableTransactions != null)
             {
                 if(enumerableTransactions.FirstOrDefault()?.SimpleReceipt?.Payments?.Count > 0)
                 {
-                    return result;
+                    return GetCashRegisterData();
                 }
             }
             var (transaction, transactionCompletion) = CreateInvoiceTransaction(chequeTask.OrderId, chequeTask.OrderNumber, order.GroupOrderId, tmp, ref result);
@@ -397,9 +397,8 @@ namespace Brarovo.Front.Api.EfstaEs.CashRegister
             var transactionCompletion = APIService.Register(transaction);
             APIService.CheckError(transactionCompletion.TraC.Result);
 
-            // The stored record is removed under the task's order id, which can differ from the id
-            // it was loaded by.
-            DbStorage.RemovePaymentTransaction(chequeTask.OrderId);
+            // The stored record is removed under the order id it was loaded by.
+            DbStorage.RemovePaymentTransaction(paymentTransaction.OrderId);
             
             SaveNIF(chequeTask?.CustomerDetailsInfo, order, operationService);
 

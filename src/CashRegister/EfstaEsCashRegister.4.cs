@@ -27,6 +27,8 @@ namespace Brarovo.Front.Api.EfstaEs.CashRegister
         {
             PluginLog.StartMethod(PluginContext.Log);
 
+            CheckState();
+
             var transaction = TransactionFactory.CreatePaymentTransaction(sum);
             var result = APIService.Register(transaction);
             APIService.CheckError(result.TraC.Result);

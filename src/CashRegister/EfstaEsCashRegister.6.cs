@@ -51,10 +51,9 @@ namespace Brarovo.Front.Api.EfstaEs.CashRegister
             var result = APIService.Register(transaction);
             APIService.CheckError(result.TraC.Result);
             
-            // cfSession is used without a null check, so a missing session fails here after the
-            // close has already been registered.
-            CachedAPIRequestService.RegisterAudit(AuditEvent.CafeSessionClosed, cashier, cfSession.Number,
-                cfSession.OpenTime.ToCustomString());
+            // Without an open session the audit carries no session number and opening time.
+            CachedAPIRequestService.RegisterAudit(AuditEvent.CafeSessionClosed, cashier, cfSession?.Number,
+                cfSession?.OpenTime.ToCustomString());
 
             PrintDocument(PluginContext.Operations.GetReportPrinter(), reportDoc, cashier);
 

@@ -49,7 +49,7 @@ namespace Brarovo.Front.Api.EfstaEs.DAL
       }
       catch (Exception exception)
       {
-        PluginContext.Log.ErrorFormat("Database operation failed.", exception);
+        PluginContext.Log.ErrorFormat("Database operation failed. {0}", exception);
         throw;
       }
     }
@@ -62,7 +62,7 @@ namespace Brarovo.Front.Api.EfstaEs.DAL
       }
       catch (Exception exception)
       {
-        PluginContext.Log.ErrorFormat("Database operation failed.", exception);
+        PluginContext.Log.ErrorFormat("Database operation failed. {0}", exception);
         throw;
       }
     }

@@ -235,6 +235,7 @@ namespace Brarovo.Front.Api.EfstaEs.EfstaEsProtocol
 
         private Transaction GetTransactionPrototype(IOrder order, BillTask billTask)
         {
+            CheckTaxes(billTask);
             var positions = GetPositionLines(billTask);
 
             AddTips(order, positions);
@@ -246,7 +247,6 @@ namespace Brarovo.Front.Api.EfstaEs.EfstaEsProtocol
         private Transaction GetTransactionPrototype(List<PositionLine> positions, string transactionPoint,
             BillTask billTask)
         {
-            CheckTaxes(billTask);
             return new Transaction
             {
                 SimpleReceipt = new SimpleReceipt
@@ -275,9 +275,9 @@ namespace Brarovo.Front.Api.EfstaEs.EfstaEsProtocol
 
         private void AddChange(ChequeTask chequeTask, List<Payment> payments)
         {
-            var order = PluginContext.Operations.GetOrderById(chequeTask.OrderId);
+            var order = PluginContext.Operations.TryGetOrderById(chequeTask.OrderId);
             var change = chequeTask.CashPayments.Sum(p => p.Sum) + chequeTask.CardPayments.Sum(p => p.Sum) - chequeTask.ResultSum -
-                (order.Donations?.Sum(d => d.Sum) ?? 0);
+                (order?.Donations?.Sum(d => d.Sum) ?? 0);
 
             if (change <= 0)
                 return;
@@ -409,11 +409,15 @@ namespace Brarovo.Front.Api.EfstaEs.EfstaEsProtocol
             foreach (var sale in chequeTask.Sales)
             {
                 var line = originalTransaction.SimpleReceipt.Positions.FirstOrDefault(x => x.Description.Equals(sale.Name));
-                line.Amount = sale.Sum.Value.ToMoneyString();
-                line.Quantity = sale.Amount.Value.ToQuantityString();
-                line.ResultSum = sale.Sum.Value;
-
-                positions.Add(line);
+                positions.Add(new PositionLine
+                {
+                    Description = sale.Name,
+                    Amount = sale.Sum.Value.ToMoneyString(),
+                    Quantity = sale.Amount.Value.ToQuantityString(),
+                    ResultSum = sale.Sum.Value,
+                    Price = line?.Price,
+                    TaxGroup = line?.TaxGroup
+                });
             }
             
             var grouped = positions.GroupBy(p => p.Description);
@@ -430,7 +434,7 @@ namespace Brarovo.Front.Api.EfstaEs.EfstaEsProtocol
 
             originalTransaction.SimpleReceipt.TaxArray = null;
 
-            originalTransaction.SimpleReceipt.PositionsCount = positions.Count;
+            originalTransaction.SimpleReceipt.PositionsCount = originalTransaction.SimpleReceipt.Positions.Count;
             originalTransaction.SimpleReceipt.DateTime = DateTime.Now.ToSortableString();
 
             return originalTransaction;

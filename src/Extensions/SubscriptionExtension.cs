@@ -80,13 +80,12 @@ namespace Brarovo.Front.Api.EfstaEs.Extensions
         private static void ReinitializeCultureSubscribe(System.Globalization.CultureInfo culture = null, System.Globalization.CultureInfo uiCulture = null)
         {
            
-            // When both cultures are null, the host terminal's settings supply them. If only one
-            // is null, it is set as null.
-            if (culture == null && uiCulture == null)
+            // A culture that is null is supplied by the host terminal's settings.
+            if (culture == null || uiCulture == null)
             {
                 Data.Organization.IHostTerminalSettings HostTerminalSettings = operationService.GetHostTerminalSettings();
-                culture = HostTerminalSettings.Culture;
-                uiCulture = HostTerminalSettings.UICulture;
+                culture = culture ?? HostTerminalSettings.Culture;
+                uiCulture = uiCulture ?? HostTerminalSettings.UICulture;
             }
 
             // Sets both the current thread and the default for threads created later.

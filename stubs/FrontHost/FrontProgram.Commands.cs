@@ -208,8 +208,8 @@ namespace FrontHost
                         return new CompoundItem
                         {
                             Amount = amount,
-                            Primary = Component(a[0], amount),
-                            Secondary = secondary ? Component(a[1], amount) : null
+                            Primary = Component(a[0], amount, secondary ? 2 : 1),
+                            Secondary = secondary ? Component(a[1], amount, 2) : null
                         };
                     });
                     break;
@@ -343,10 +343,13 @@ namespace FrontHost
             Show(order);
         }
 
-        private CompoundComponent Component(string productName, decimal amount)
+        /// <summary>
+        /// A half of a compound item of two halves costs half its product's price.
+        /// </summary>
+        private CompoundComponent Component(string productName, decimal amount, int parts)
         {
             var product = seed.FindProduct(productName);
-            return new CompoundComponent { Product = product, ResultSum = product.Price * amount };
+            return new CompoundComponent { Product = product, Price = product.Price / parts, ResultSum = product.Price / parts * amount };
         }
 
         private void Delete(List<string> args)

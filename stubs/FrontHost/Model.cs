@@ -246,7 +246,7 @@ namespace FrontHost
     {
         public Guid Id { get; } = Guid.NewGuid();
         public IProduct Product { get; set; }
-        public decimal Price => Product.Price;
+        public decimal Price { get; set; }
         public decimal ResultSum { get; set; }
         public List<ModifierItem> ModifierList { get; } = new List<ModifierItem>();
         public IReadOnlyList<IOrderModifierItem> Modifiers => ModifierList;

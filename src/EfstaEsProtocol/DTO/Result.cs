@@ -22,12 +22,11 @@ namespace Brarovo.Front.Api.EfstaEs.EfstaEsProtocol.DTO
         /// <para>20014  inconsistent protocol messages - Connection restored, Connection Not Working, more than 24 hours</para>
         /// </summary>
         [JsonProperty("ErrorCode")]
-        internal JValue ErrorCode { get; set; }
+        internal JToken ErrorCode { get; set; }
 
         /// <summary>
         /// ErrorCode can be null, a scalar or an array. An array is joined, so ["20008","x"] gives
-        /// "20008, x", and a scalar is returned as a string. The property is typed JValue, which
-        /// cannot hold an array, so HasValues is false on any value it does hold.
+        /// "20008, x", and a scalar is returned as a string.
         /// </summary>
         internal string ErrorCodeStr => ErrorCode == null ? null :
             ErrorCode.HasValues ?

@@ -73,8 +73,7 @@ namespace Brarovo.Front.Api.EfstaEs.Services.FormatDocument
                 _formatDocumentService.TryAddBillData(arg, orderIdStr);
             }
             
-            // The cleanup runs even when no order ID was found. In that case the ID is empty or
-            // null, and a null key makes ConcurrentDictionary throw.
+            // The cleanup runs even when no order ID was found. In that case the ID is empty.
             _formatDocumentService.CleanBillRegisteredEventsAndXElement(orderIdStr);
             return arg.Item2;
         }
@@ -88,7 +87,7 @@ namespace Brarovo.Front.Api.EfstaEs.Services.FormatDocument
                 {
                     // The ID is lowercased to match the keys stored by
                     // SaveDocumentToBillRegisteredEvent, which also lowercases them.
-                    orderIdStr = el.Attribute("data")?.Value.ToLower();
+                    orderIdStr = el.Attribute("data")?.Value.ToLower() ?? string.Empty;
                     if (string.IsNullOrEmpty(orderIdStr))
                     {
                         PluginContext.Log.Error(

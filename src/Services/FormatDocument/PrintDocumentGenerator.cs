@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Text.RegularExpressions;
 using System.Xml.Linq;
 using Brarovo.Front.Api.Data.Print;
 using Brarovo.Front.Api.EfstaEs.EfstaEsProtocol;
@@ -37,7 +38,7 @@ namespace Brarovo.Front.Api.EfstaEs.Services.FormatDocument
 
                 if (content.IndexOf("Original", StringComparison.OrdinalIgnoreCase) >= 0)
                 {
-                    element.Value = content.Replace("Original", $"Copy - {copyCounter}{_copiesContentLabel}");
+                    element.Value = Regex.Replace(content, "Original", $"Copy - {copyCounter}{_copiesContentLabel}", RegexOptions.IgnoreCase);
                     break;
                 }
             }

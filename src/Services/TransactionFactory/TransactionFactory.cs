@@ -431,14 +431,18 @@ namespace Brarovo.Front.Api.EfstaEs.Services.TransactionFactory
 			foreach (ChequeSale sale in chequeTask.Sales)
 			{
 				// A sale is matched to the original line by exact description, and the first match
-				// is taken. If no line matches, position is null and the next line throws. Two
-				// sales with the same name both reuse the same original object, which is mutated
-				// each time.
+				// gives its price and tax group. If no line matches, the line has no tax group and
+				// the tax array refuses it.
 				PositionLine position = result.SimpleReceipt.Positions.FirstOrDefault(x => x.Description.Equals(sale.Name));
-				position.Amount = sale.Sum.Value.ToMoneyString();
-				position.Quantity = sale.Amount.Value.ToQuantityString();
-				position.ResultSum = sale.Sum.Value;
-				positions.Add(position);
+				positions.Add(new PositionLine
+				{
+					Description = sale.Name,
+					Amount = sale.Sum.Value.ToMoneyString(),
+					Quantity = sale.Amount.Value.ToQuantityString(),
+					ResultSum = sale.Sum.Value,
+					Price = position?.Price,
+					TaxGroup = position?.TaxGroup
+				});
 			}
 
 			// Sales with the same description are merged into one line whose amount, quantity and
@@ -457,9 +461,8 @@ namespace Brarovo.Front.Api.EfstaEs.Services.TransactionFactory
 			// The old tax array is cleared here because CreateRefundBill rebuilds it from the
 			// refund positions after the receipt is inverted.
 			result.SimpleReceipt.TaxArray = null;
-			// This counts the sales before grouping, so it can be higher than the number of merged
-			// lines.
-			result.SimpleReceipt.PositionsCount = positions.Count;
+			// This counts the merged lines that are sent.
+			result.SimpleReceipt.PositionsCount = result.SimpleReceipt.Positions.Count;
 			result.SimpleReceipt.DateTime = DateTime.Now.ToSortableString();
 			return result;
 		}

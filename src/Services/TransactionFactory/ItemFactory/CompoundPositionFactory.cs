@@ -36,9 +36,8 @@ namespace Brarovo.Front.Api.EfstaEs.Services.TransactionFactory.ItemFactory
         private IEnumerable<PositionLine> GetItems(IOrderCompoundItemComponent component, decimal amount)
         {
             var positionLine = GetPositionLine(component);
-            // The component's product price is used for the amount, so two units at 4.50 give
-            // 9.00, while Price shows the component's own price.
-            positionLine.Amount = (component.Product.Price * amount).ToMoneyString();
+            // The component's own price is used for the amount, so two units at 4.50 give 9.00.
+            positionLine.Amount = (component.Price * amount).ToMoneyString();
             positionLine.Quantity = amount.ToQuantityString();
 
             var result = new List<PositionLine>(1) {positionLine};

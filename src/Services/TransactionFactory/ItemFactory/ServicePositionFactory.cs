@@ -20,13 +20,13 @@ namespace Brarovo.Front.Api.EfstaEs.Services.TransactionFactory.ItemFactory
         protected PositionLine GetPositionLine(IOrderServiceItem item)
         {
             // Services carry no amount of their own, so quantity is derived as ResultSum divided
-            // by Price, for example 6 divided by 3 gives 2.
+            // by Price, for example 6 divided by 3 gives 2; a free service counts as 1.
             return new PositionLine
                 {
                     Type = PositionType.Pos,
                     Description = item.Service.Name,
                     Amount = item.ResultSum.ToMoneyString(),
-                    Quantity = (item.ResultSum / item.Price).ToQuantityString(),
+                    Quantity = (item.Price == 0 ? 1 : item.ResultSum / item.Price).ToQuantityString(),
                     QuantityUnit = item.Service.MeasuringUnit.Name,
                     Price = item.Price.ToMoneyString(),
                     TaxGroup = GetTaxGroup(item.Service),
