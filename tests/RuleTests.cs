@@ -220,7 +220,7 @@ namespace EfstaEs.Tests
             Assert.Equal(3000m, settings.GetMaxCachePaymentSum());
             Assert.Equal(5, settings.GetGuestBillPrintTimeout());
             Assert.Equal("Print", settings.GetPrintReceiptTemplateSettings());
-            Assert.Equal("", settings.GetHeederLogoPath());
+            Assert.Equal("", settings.GetHeaderLogoPath());
         }
 
         [Fact]

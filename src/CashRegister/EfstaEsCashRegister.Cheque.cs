@@ -217,18 +217,18 @@ namespace Brarovo.Front.Api.EfstaEs.CashRegister
             }
 
             CashRegisterResult result = null;
-            var tmp = TransactionFactory.CreateOrderTransaction(chequeTask, order, Settings);
+            var orderTransaction = TransactionFactory.CreateOrderTransaction(chequeTask, order, Settings);
 
             // When the same transaction point was already registered with payments, the current
             // register data is returned.
-            if (tmp.SimpleReceipt.TransactionPoint == enumerableTransactions?.FirstOrDefault()?.SimpleReceipt?.TransactionPoint && enumerableTransactions != null)
+            if (orderTransaction.SimpleReceipt.TransactionPoint == enumerableTransactions?.FirstOrDefault()?.SimpleReceipt?.TransactionPoint && enumerableTransactions != null)
             {
                 if(enumerableTransactions.FirstOrDefault()?.SimpleReceipt?.Payments?.Count > 0)
                 {
                     return GetCashRegisterData();
                 }
             }
-            var (transaction, transactionCompletion) = CreateInvoiceTransaction(chequeTask.OrderId, chequeTask.OrderNumber, order.GroupOrderId, tmp, ref result);
+            var (transaction, transactionCompletion) = CreateInvoiceTransaction(chequeTask.OrderId, chequeTask.OrderNumber, order.GroupOrderId, orderTransaction, ref result);
             
             // A non-null result means a stored earlier transaction was recovered, so no new
             // registration or storage is done.

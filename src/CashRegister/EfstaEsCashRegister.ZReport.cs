@@ -19,7 +19,7 @@ namespace Brarovo.Front.Api.EfstaEs.CashRegister
 
             CheckState();
 
-            ICafeSession cfSession;
+            ICafeSession session;
             ICashRegisterInfo registerInfo;
             Document reportDoc;
 
@@ -27,11 +27,11 @@ namespace Brarovo.Front.Api.EfstaEs.CashRegister
             if (cafeSession == null)
             {
                 registerInfo = PluginContext.Operations.GetCashRegisterInfoById(settings.DeviceId.Value);
-                cfSession = PluginContext.Operations.TryGetCafeSessionByCashRegister(registerInfo);
+                session = PluginContext.Operations.TryGetCafeSessionByCashRegister(registerInfo);
             }
             else
             {
-                cfSession = cafeSession;
+                session = cafeSession;
                 registerInfo = cafeSession.CashRegister;
             }
 
@@ -52,8 +52,8 @@ namespace Brarovo.Front.Api.EfstaEs.CashRegister
             APIService.CheckError(result.TraC.Result);
             
             // Without an open session the audit carries no session number and opening time.
-            CachedAPIRequestService.RegisterAudit(AuditEvent.CafeSessionClosed, cashier, cfSession?.Number,
-                cfSession?.OpenTime.ToCustomString());
+            CachedAPIRequestService.RegisterAudit(AuditEvent.CafeSessionClosed, cashier, session?.Number,
+                session?.OpenTime.ToCustomString());
 
             PrintDocument(PluginContext.Operations.GetReportPrinter(), reportDoc, cashier);
 

@@ -141,22 +141,22 @@ namespace Brarovo.Front.Api.EfstaEs.CashRegister
             decimal diff = cash - (chequeTask.ResultSum - card);
             // Example: result 50, card 20, cash 40 gives diff 10 and cash delta 30, never below
             // zero.
-            decimal cacheDiffFinal = Math.Max(0, 
+            decimal cashDelta = Math.Max(0, 
                 chequeTask.CashPayment - diff
             );
             PluginLog.DebugInfo(PluginContext.Log, $"DB update:\nResult sum : {chequeTask.ResultSum}\nCash: {cash}\n" +
                                                            $"Card: {card}\nDiff: {diff}\n" +
                                                            $"{tipsInfo})");
-            return UpdateDBRegisterData(signum * cacheDiffFinal, signum * (chequeTask?.ResultSum ?? 0));
+            return UpdateDBRegisterData(signum * cashDelta, signum * (chequeTask?.ResultSum ?? 0));
         }
 
 
         /// <summary>
         /// Updates DB state after operation.
         /// </summary>
-        /// <param name="deltaCache">Cash sum.</param>
+        /// <param name="deltaCash">Cash sum.</param>
         /// <param name="deltaTotal">Total sum.</param>
-        private CashRegisterState UpdateDBRegisterData(decimal deltaCache, decimal deltaTotal)
+        private CashRegisterState UpdateDBRegisterData(decimal deltaCash, decimal deltaTotal)
         {
             // Without an open session no state is written and an empty state is returned.
             if (!this.SessionNumber.HasValue)
@@ -164,7 +164,7 @@ namespace Brarovo.Front.Api.EfstaEs.CashRegister
 
             return DbStorage.CreateOrUpdateCashRegisterState(
                 this.SessionNumber.Value, 
-                deltaCache,
+                deltaCash,
                 deltaTotal
             );
         }

@@ -18,18 +18,18 @@ namespace Brarovo.Front.Api.EfstaEs.Extensions
         /// Each payment's group is its PaymentRegisterId when set. Otherwise it is whatever the
         /// callback returns for the payment name.
         /// </summary>
-        public static List<Payment> GetPaymentsList(this IEnumerable<ChequePayment> p, Func<string, string> OnEmptyPaymentRegisterId, bool IsCash = false)
+        public static List<Payment> GetPaymentsList(this IEnumerable<ChequePayment> payments, Func<string, string> onEmptyPaymentRegisterId, bool isCash = false)
         {
             var paymentList = new List<Payment>();
 
-            paymentList.AddRange(p.Select(cp =>
+            paymentList.AddRange(payments.Select(cp =>
             {
                 return new Payment
                 {
-                    PaymentGroup = string.IsNullOrEmpty(cp.PaymentRegisterId) ? OnEmptyPaymentRegisterId(cp.Name) : cp.PaymentRegisterId,
+                    PaymentGroup = string.IsNullOrEmpty(cp.PaymentRegisterId) ? onEmptyPaymentRegisterId(cp.Name) : cp.PaymentRegisterId,
                     Description = cp.Name,
                     Amount = cp.Sum.ToMoneyString(),
-                    IsCash = IsCash
+                    IsCash = isCash
                 };
             }));
 
@@ -37,7 +37,7 @@ namespace Brarovo.Front.Api.EfstaEs.Extensions
         }
 
 
-        public static List<Payment> GetPaymentsList(this IEnumerable<IPaymentItem> p, Func<string, string> OnEmptyPaymentRegisterId, bool IsCash = false)
+        public static List<Payment> GetPaymentsList(this IEnumerable<IPaymentItem> payments, Func<string, string> onEmptyPaymentRegisterId, bool isCash = false)
         {
             // The fiscal register is located by the factory's DeviceId so that its payment type
             // mapping can be read.
@@ -46,16 +46,16 @@ namespace Brarovo.Front.Api.EfstaEs.Extensions
 
             var paymentList = new List<Payment>();
 
-            // Only cash-kind items are kept, and only when IsCash is true, so a call with IsCash
+            // Only cash-kind items are kept, and only when isCash is true, so a call with isCash
             // false always returns an empty list.
-            paymentList.AddRange(p.Where(payment => IsCash && payment.Type.Kind == PaymentTypeKind.Cash).Select(cp =>
+            paymentList.AddRange(payments.Where(payment => isCash && payment.Type.Kind == PaymentTypeKind.Cash).Select(cp =>
             {
                 return new Payment
                 {
-                    PaymentGroup = GetPaymentGroup(crInfo, cp, OnEmptyPaymentRegisterId),
+                    PaymentGroup = GetPaymentGroup(crInfo, cp, onEmptyPaymentRegisterId),
                     Description = cp.Type.Name,
                     Amount = cp.Sum.ToMoneyString(),
-                    IsCash = IsCash
+                    IsCash = isCash
                 };
             }));
 
@@ -63,12 +63,12 @@ namespace Brarovo.Front.Api.EfstaEs.Extensions
         }
 
         // Матчинг System.IPaymentItem.Type на Api.Data.Device.(кассы).PaymentTypeToFiscalRegisterPaymentTypeIds
-        private static string GetPaymentGroup(Data.Device.ICashRegisterInfo crInfo, IPaymentItem payment, Func<string, string> OnEmptyPaymentRegisterId)
+        private static string GetPaymentGroup(Data.Device.ICashRegisterInfo crInfo, IPaymentItem payment, Func<string, string> onEmptyPaymentRegisterId)
         {
             // Matches the item's payment type by equality against the register's mapping. A
             // missing or empty id falls back to the callback with the type name.
             string paymentGroup = crInfo.PaymentTypeToFiscalRegisterPaymentTypeIds.FirstOrDefault(t => t.PaymentType == payment.Type)?.FiscalRegisterPaymentTypeId;
-            return !string.IsNullOrEmpty(paymentGroup) ? paymentGroup : OnEmptyPaymentRegisterId(payment.Type.Name);
+            return !string.IsNullOrEmpty(paymentGroup) ? paymentGroup : onEmptyPaymentRegisterId(payment.Type.Name);
         }
     }
 }

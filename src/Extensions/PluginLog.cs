@@ -102,14 +102,14 @@ namespace Brarovo.Front.Api.EfstaEs.Extensions
 
         private static string Message(string function, string text, object data)
         {
-            string dt = string.Empty;
+            string dataText = string.Empty;
             if (data != null)
             {
                 // Prefixes the JSON with the runtime type name, for example "System.String is:"
                 // followed by the JSON.
-                dt = string.Format("{0} is:{1}", data.GetType(), Serialize(data));
+                dataText = string.Format("{0} is:{1}", data.GetType(), Serialize(data));
             }
-            return function + ":: " + text + ": " + dt;
+            return function + ":: " + text + ": " + dataText;
         }
     }
 }

@@ -28,9 +28,9 @@ namespace Brarovo.Front.Api.EfstaEs.Extensions
             subscriptions.Add(DIContainer.Instance);
 
             subscriptions.Add(
-                PluginContext.Notifications.CurrentCultureChanged.Subscribe(xc =>
+                PluginContext.Notifications.CurrentCultureChanged.Subscribe(cultures =>
                 {
-                    ReinitializeCultureSubscribe(xc.Item1, xc.Item2);
+                    ReinitializeCultureSubscribe(cultures.Item1, cultures.Item2);
                 })
             );
 
@@ -83,9 +83,9 @@ namespace Brarovo.Front.Api.EfstaEs.Extensions
             // A culture that is null is supplied by the host terminal's settings.
             if (culture == null || uiCulture == null)
             {
-                Data.Organization.IHostTerminalSettings HostTerminalSettings = operationService.GetHostTerminalSettings();
-                culture = culture ?? HostTerminalSettings.Culture;
-                uiCulture = uiCulture ?? HostTerminalSettings.UICulture;
+                Data.Organization.IHostTerminalSettings hostTerminalSettings = operationService.GetHostTerminalSettings();
+                culture = culture ?? hostTerminalSettings.Culture;
+                uiCulture = uiCulture ?? hostTerminalSettings.UICulture;
             }
 
             // Sets both the current thread and the default for threads created later.

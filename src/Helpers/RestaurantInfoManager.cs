@@ -63,10 +63,10 @@ namespace Brarovo.Front.Api.EfstaEs.Helpers
             {
                 // Spaces and tabs are removed rather than trimmed, so "Main Hall" gives
                 // "MainHall". A null code, or one that is only whitespace, gives null.
-                var raw = CurrentRestaurant?.DepartmentCode?.Split(Separators, StringSplitOptions.RemoveEmptyEntries);
-                if (raw == null) return null;
+                var parts = CurrentRestaurant?.DepartmentCode?.Split(Separators, StringSplitOptions.RemoveEmptyEntries);
+                if (parts == null) return null;
 
-                string concatenated = string.Join(string.Empty, raw);
+                string concatenated = string.Join(string.Empty, parts);
                 return !concatenated.Equals(string.Empty) ? concatenated : null;
             }
         }

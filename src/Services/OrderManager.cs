@@ -27,9 +27,9 @@ namespace Brarovo.Front.Api.EfstaEs.Services
     /// the deletion of dishes on the order before and after printing.
     /// </para>
     /// </summary>
-    /// <param name="efstaAPIService">This service provides an interface to interact with <paramref name="efstaFactory"/></param>
+    /// <param name="cachedAPIRequestService">Sends the audits to the EFR, caching them while it cannot be reached</param>
     /// <param name="efstaFactory">Cash register interaction class</param>
-    internal class OrderManager(ICachedAPIRequestService efstaAPIService, IEfstaFactory efstaFactory) : IHostedService, IDisposable
+    internal class OrderManager(ICachedAPIRequestService cachedAPIRequestService, IEfstaFactory efstaFactory) : IHostedService, IDisposable
     {
         /// <summary>
         /// The NIF check counts digits only, so letters and separators do not count toward these
@@ -43,7 +43,7 @@ namespace Brarovo.Front.Api.EfstaEs.Services
         /// them together.
         /// </summary>
         private System.Reactive.Disposables.CompositeDisposable _subscriptions;
-        private ICachedAPIRequestService _efstaAPIService = efstaAPIService;
+        private ICachedAPIRequestService _cachedAPIRequestService = cachedAPIRequestService;
         private IEfstaFactory _efstaFactory = efstaFactory;
 
         /// <param name="cancellationToken">Stop token</param>
@@ -97,7 +97,7 @@ namespace Brarovo.Front.Api.EfstaEs.Services
         {
             // The order number and open time identify the cancelled bill in the audit record.
             LogMethodInfo($"{nameof(OrderBillCancelled)}. Order #{x.Item1.Number} ({x.Item1.Id}).");
-            _efstaAPIService.RegisterAudit(AuditEvent.BillChequeCanceled, x.Item2, [x.Item1.Number, x.Item1.OpenTime.ToCustomString()]);
+            _cachedAPIRequestService.RegisterAudit(AuditEvent.BillChequeCanceled, x.Item2, [x.Item1.Number, x.Item1.OpenTime.ToCustomString()]);
         }
 
         /// <summary>
@@ -117,7 +117,7 @@ namespace Brarovo.Front.Api.EfstaEs.Services
             // The audit runs before deletion, while the order's number and open time can still be
             // read.
             LogMethodInfo($"{nameof(BeforeDeleteOrder)}. Order #{x.Item1.Number} ({x.Item1.Id}).");
-            _efstaAPIService.RegisterAudit(AuditEvent.OrderDeleted, x.Item2, [x.Item1.Number, x.Item1.OpenTime.ToCustomString()]);
+            _cachedAPIRequestService.RegisterAudit(AuditEvent.OrderDeleted, x.Item2, [x.Item1.Number, x.Item1.OpenTime.ToCustomString()]);
         }
 
         /// <summary>
@@ -141,7 +141,7 @@ namespace Brarovo.Front.Api.EfstaEs.Services
             LogMethodInfo($"{nameof(OrderSplittedByCashRegisters)}. Order #{x.Item1.Number} ({x.Item1.Id}).");
             // A split is recorded under the same OrderDeleted event as a deletion, with the
             // splitting user (Item3) as the actor.
-            _efstaAPIService.RegisterAudit(AuditEvent.OrderDeleted, x.Item3, [x.Item1.Number, x.Item1.OpenTime.ToCustomString()]);
+            _cachedAPIRequestService.RegisterAudit(AuditEvent.OrderDeleted, x.Item3, [x.Item1.Number, x.Item1.OpenTime.ToCustomString()]);
         }
 
         /// <summary>
@@ -174,7 +174,7 @@ namespace Brarovo.Front.Api.EfstaEs.Services
                 var product = item.GetProduct();
                 // Each record holds the product number, product name and order number, so one
                 // entry identifies both the item and its order.
-                _efstaAPIService.RegisterAudit(AuditEvent.OrderItemDeleted, x.Item4, [product.Number, product.Name, x.Item1.Number]);
+                _cachedAPIRequestService.RegisterAudit(AuditEvent.OrderItemDeleted, x.Item4, [product.Number, product.Name, x.Item1.Number]);
             }
         }
 
@@ -208,7 +208,7 @@ namespace Brarovo.Front.Api.EfstaEs.Services
             foreach (var item in x.Item2)
             {
                 var product = item.GetProduct();
-                _efstaAPIService.RegisterAudit(AuditEvent.OrderItemDeleted, x.Item5, [product.Number, product.Name, x.Item1.Number]);
+                _cachedAPIRequestService.RegisterAudit(AuditEvent.OrderItemDeleted, x.Item5, [product.Number, product.Name, x.Item1.Number]);
             }
         }
 

@@ -196,7 +196,7 @@ namespace Brarovo.Front.Api.EfstaEs.CashRegister.RegisterFactory
             return settings.GetCustomSetting(MaxCachePaymentSum).Value.GetValueOrDefault(DefaultMaxCachePaymentSum);
         }
 
-        internal static string GetHeederLogoPath(this CashRegisterSettings settings)
+        internal static string GetHeaderLogoPath(this CashRegisterSettings settings)
         {
             // Without a stored entry this gives the default's empty string.
             return settings.GetCustomSetting(DefaultHeaderLogoPath).Value;

@@ -10,7 +10,7 @@ namespace Brarovo.Front.Api.EfstaEs.DAL.Entities
       /// The starting value of CopyCounter for every transaction created through the three-argument
       /// constructor.
       /// </summary>
-      const int Default=2;
+      const int DefaultCopyCounter=2;
 
     #region Public Properties
 
@@ -66,11 +66,11 @@ namespace Brarovo.Front.Api.EfstaEs.DAL.Entities
       OrderId = orderId;
       TransactionInfo = transactionInfo;
       Receipt = receipt;
-      CopyCounter = Default;
+      CopyCounter = DefaultCopyCounter;
     }
     /// <summary>
     /// Entity Framework uses this constructor when it loads rows, so CopyCounter then comes from
-    /// the column rather than from Default.
+    /// the column rather than from DefaultCopyCounter.
     /// </summary>
     public PaymentTransactionEntityItem()
     { }

@@ -48,11 +48,11 @@ namespace Brarovo.Front.Api.EfstaEs.DAL.Operations
     /// <summary>
     /// Deltas may be negative. For example, Cache 100 with a delta of -30 saves 70.
     /// </summary>
-    public CashRegisterState CreateOrUpdateCashRegisterState(int sessionNumber, decimal deltaCache,
+    public CashRegisterState CreateOrUpdateCashRegisterState(int sessionNumber, decimal deltaCash,
         decimal deltaTotalIncome)
     {
       var dto = GetCashRegisterState(sessionNumber);
-      dto.Cache += deltaCache;
+      dto.Cache += deltaCash;
       dto.TotalIncome += deltaTotalIncome;
       Context.SaveChanges();
       return dto;

@@ -11,8 +11,7 @@ namespace Brarovo.Front.Api.EfstaEs.DAL.Operations
   {
     public void CacheOperation<T>(T operation) where T : class
     {
-      // Despite the variable name, the payload is stored as JSON text.
-      var xml = JsonWrapper.SerializeToJson(operation, false);
+      var json = JsonWrapper.SerializeToJson(operation, false);
 
       CachedOperationType cachedOperationType;
 
@@ -31,7 +30,7 @@ namespace Brarovo.Front.Api.EfstaEs.DAL.Operations
         throw new NotSupportedException($"Type {typeof(T)} is not supported.");
       }
 
-      var entityItem = new CachedOperationEntityItem(cachedOperationType, xml);
+      var entityItem = new CachedOperationEntityItem(cachedOperationType, json);
       Context.CachedOperations.Add(entityItem);
       Context.SaveChanges();
     }

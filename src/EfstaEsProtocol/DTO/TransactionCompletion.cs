@@ -42,7 +42,7 @@ namespace Brarovo.Front.Api.EfstaEs.EfstaEsProtocol.DTO
             ZInfo = source.ZInfo;
         }
 
-        [JsonProperty("_")] internal string Tra { get; set; } = "Tra";
+        [JsonProperty("_")] internal string TypeName { get; set; } = "Tra";
     }
 
     internal sealed class FiscalData

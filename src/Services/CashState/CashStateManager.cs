@@ -95,9 +95,9 @@ namespace Brarovo.Front.Api.EfstaEs.Services.CashState
 
         internal decimal GetTotalIncomeSum()
         {
-            var res = DbStorage.GetLastCashRegisterState();
+            var lastState = DbStorage.GetLastCashRegisterState();
             // With no stored register state, the total counts as zero.
-            return res?.TotalIncome ?? decimal.Zero;
+            return lastState?.TotalIncome ?? decimal.Zero;
         }
     }
 

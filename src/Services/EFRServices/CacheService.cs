@@ -115,13 +115,13 @@ namespace Brarovo.Front.Api.EfstaEs.Services.EFRServices
         // An exception here counts as the link still being down.
         _efstaAPIService.GetEfrState();
 
-        var ConnectionRestored = _transactionFactory.CreateAudit(AuditEvent.ConnectionRestored);
+        var connectionRestored = _transactionFactory.CreateAudit(AuditEvent.ConnectionRestored);
         try
         {
           // ConnectionRestored is never cached; if it fails, the whole check is simply retried
           // later.
-          var ConnectionRestoredResult = _efstaAPIService.SendAudit(ConnectionRestored);
-          _efstaAPIService.CheckError(ConnectionRestoredResult.AuditC.Result);
+          var connectionRestoredResult = _efstaAPIService.SendAudit(connectionRestored);
+          _efstaAPIService.CheckError(connectionRestoredResult.AuditC.Result);
         }
         catch (Exception ex)
         {
@@ -148,11 +148,11 @@ namespace Brarovo.Front.Api.EfstaEs.Services.EFRServices
       // queue in its new state.
       lock (syncObj)
       {
-        var SyncStarted = _transactionFactory.CreateAudit(AuditEvent.SyncStarted);
+        var syncStarted = _transactionFactory.CreateAudit(AuditEvent.SyncStarted);
         try
         {
-          var SyncStartedResult = _efstaAPIService.SendAudit(SyncStarted);
-          _efstaAPIService.CheckError(SyncStartedResult.AuditC.Result);
+          var syncStartedResult = _efstaAPIService.SendAudit(syncStarted);
+          _efstaAPIService.CheckError(syncStartedResult.AuditC.Result);
         }
         catch (Exception ex)
         {
@@ -226,11 +226,11 @@ namespace Brarovo.Front.Api.EfstaEs.Services.EFRServices
           }
         } while ((operation = _storage.GetFirstCachedOperation()) != null);
 
-        var SyncEnded = _transactionFactory.CreateAudit(AuditEvent.SyncEnded);
+        var syncEnded = _transactionFactory.CreateAudit(AuditEvent.SyncEnded);
         try
         {
-          var SyncEndedResult = _efstaAPIService.SendAudit(SyncEnded);
-          _efstaAPIService.CheckError(SyncEndedResult.AuditC.Result);
+          var syncEndedResult = _efstaAPIService.SendAudit(syncEnded);
+          _efstaAPIService.CheckError(syncEndedResult.AuditC.Result);
         }
         catch (Exception ex)
         {
@@ -239,7 +239,7 @@ namespace Brarovo.Front.Api.EfstaEs.Services.EFRServices
           PluginContext.Log.DebugInfo("CacheService.ResendCache. Cache Audit (SyncEnded).");
           // ConnectionLost is cached first, then SyncEnded, so the next replay sends both inside a
           // fresh SyncStarted/SyncEnded pair.
-          _storage.CacheOperation(SyncEnded);
+          _storage.CacheOperation(syncEnded);
           ScheduleResend();
         }
       }
@@ -251,8 +251,8 @@ namespace Brarovo.Front.Api.EfstaEs.Services.EFRServices
     private void CacheConnectionLost([CallerMemberName] string methodName = null)
     {
       PluginContext.Log.DebugInfo($"CacheService.{methodName}. Cache Audit (ConnectionLost).");
-      var ConnectionLost = _transactionFactory.CreateAudit(AuditEvent.ConnectionLost);
-      _storage.CacheOperation(ConnectionLost);
+      var connectionLost = _transactionFactory.CreateAudit(AuditEvent.ConnectionLost);
+      _storage.CacheOperation(connectionLost);
     }
 
     private void ScheduleResend([CallerMemberName] string methodName = null)

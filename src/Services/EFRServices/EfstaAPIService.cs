@@ -13,7 +13,6 @@ using System.Linq;
 using System.Net;
 using System.Runtime.CompilerServices;
 using System.Text;
-using Visitor = Brarovo.Front.Api.EfstaEs.EfstaEsProtocol.DTO;
 
 namespace Brarovo.Front.Api.EfstaEs.Services.EFRServices
 {
@@ -59,11 +58,11 @@ namespace Brarovo.Front.Api.EfstaEs.Services.EFRServices
         }
 
         /// <inheritdoc />
-        public Visitor.RootTransactionCompletion Register(Visitor.Transaction tra)
+        public RootTransactionCompletion Register(Transaction tra)
         {
             // The transaction is wrapped in an object with a "Tra" property, because the register
             // endpoint expects the message under that key.
-            return Register<Visitor.RootTransactionCompletion>(new { Tra = tra });
+            return Register<RootTransactionCompletion>(new { Tra = tra });
         }
 
         /// <summary>
@@ -122,11 +121,11 @@ namespace Brarovo.Front.Api.EfstaEs.Services.EFRServices
         }
 
         /// <inheritdoc />
-        public Visitor.RootAuditCompletion SendAudit(Visitor.Audit audit)
+        public RootAuditCompletion SendAudit(Audit audit)
         {
             // Audits go to the same register endpoint as transactions, wrapped under the "Aud"
             // key.
-            return Register<Visitor.RootAuditCompletion>(new { Aud = audit });
+            return Register<RootAuditCompletion>(new { Aud = audit });
         }
 
         /// <summary>
@@ -142,31 +141,31 @@ namespace Brarovo.Front.Api.EfstaEs.Services.EFRServices
         }
 
         /// <inheritdoc />
-        public Visitor.RootTransactionCompletion RegisterVoid(Visitor.TransactionCompletion tra)
+        public RootTransactionCompletion RegisterVoid(TransactionCompletion tra)
         {
             // The completed transaction is wrapped in a voiding message and posted to the void
             // endpoint, not to the plain register endpoint.
-            return Call<Visitor.RootTransactionCompletion>(new Visitor.VoidingTransaction(tra), GetFullUrl("register/void"));
+            return Call<RootTransactionCompletion>(new VoidingTransaction(tra), GetFullUrl("register/void"));
         }
 
         /// <summary>
         /// Calls POST "/cfg" EFR URL
         /// </summary>
         /// <returns>Cfg message</returns>
-        public Visitor.Configuration GetCurrentConfiguration()
+        public Configuration GetCurrentConfiguration()
         {
             // This uses Newtonsoft directly, not JsonWrapper, so the response is not logged the
             // way Call logs it.
             var response = GetResponse(PostRequest(GetFullUrl("/cfg"), string.Empty, "GET"));
-            return JsonConvert.DeserializeObject<Visitor.Configuration>(response);
+            return JsonConvert.DeserializeObject<Configuration>(response);
         }
 
         /// <inheritdoc />
-        public Visitor.ConfigurationCompletion Reconfigure(Visitor.Configuration cfg)
+        public ConfigurationCompletion Reconfigure(Configuration cfg)
         {
             // This costs two requests: one GET to decide which cfg URL applies, then the POST of
             // the new configuration. Full logging is turned off for that probe.
-            return Call<Visitor.ConfigurationCompletion>(new { Cfg = cfg }, GetEfrCfgUrl(cfg, false));
+            return Call<ConfigurationCompletion>(new { Cfg = cfg }, GetEfrCfgUrl(cfg, false));
         }
 
         /// <summary>
@@ -175,11 +174,11 @@ namespace Brarovo.Front.Api.EfstaEs.Services.EFRServices
         /// <param name="cfg">cfg of EFR</param>
         /// <param name="logFullInfo">log full information</param>
         /// <returns>the cfg URL of the terminal's reporting node, if the prefix-aware configurations are supported; otherwise the default cfg URL</returns>
-        private Uri GetEfrCfgUrl(Visitor.Configuration cfg, bool logFullInfo = true)
+        private Uri GetEfrCfgUrl(Configuration cfg, bool logFullInfo = true)
         {
             // A short 2 s timeout keeps the probe from stalling a reconfiguration when the service
             // is unreachable. A failure here throws, and the POST is never made.
-            var rnDef = Call<Visitor.ConfigurationCompletion>(null, GetFullUrl("cfg", "?RN=def"), "GET", timeout: 2000, logFullInfo: logFullInfo);
+            var rnDef = Call<ConfigurationCompletion>(null, GetFullUrl("cfg", "?RN=def"), "GET", timeout: 2000, logFullInfo: logFullInfo);
             // When RN_TT is set, the reporting node is
             // "<TransactionLocation>_<TransactionTerminal>", or just the terminal when there is no
             // location. For example, location "S1" and terminal "T2" give RN=S1_T2.
@@ -193,10 +192,10 @@ namespace Brarovo.Front.Api.EfstaEs.Services.EFRServices
         /// </summary>
         /// <param name="logFullInfo">log full information</param>
         /// <returns>current state of the EFR</returns>
-        public Visitor.EfrState GetEfrState(bool logFullInfo = true)
+        public EfrState GetEfrState(bool logFullInfo = true)
         {
             // A short 2 s timeout so a state poll fails fast when the service is down.
-            return Call<Visitor.EfrState>(null, GetFullUrl("state"), "GET", timeout: 2000, logFullInfo: logFullInfo);
+            return Call<EfrState>(null, GetFullUrl("state"), "GET", timeout: 2000, logFullInfo: logFullInfo);
         }
 
         /// <summary>

@@ -26,7 +26,7 @@ namespace Brarovo.Front.Api.EfstaEs.Services.LogoManager
         {
             UpdateLogo(
                 ref _headerLogo,
-                SettingsHelpers.GetHeederLogoPath(_efstaFactory.Register.Settings),
+                SettingsHelpers.GetHeaderLogoPath(_efstaFactory.Register.Settings),
                 "HeaderLogoPath"
             );
             UpdateLogo(
@@ -40,9 +40,9 @@ namespace Brarovo.Front.Api.EfstaEs.Services.LogoManager
         /// The logo is cleared first, so a missing or unreadable file leaves null and no image is
         /// printed for that slot.
         /// </summary>
-        private static void UpdateLogo(ref byte[] element, string setting, string nameSettings)
+        private static void UpdateLogo(ref byte[] logo, string setting, string settingName)
         {
-            element = null;
+            logo = null;
             // A null setting throws here before any file check is made.
             var path = setting.Trim();
 
@@ -50,11 +50,11 @@ namespace Brarovo.Front.Api.EfstaEs.Services.LogoManager
             {
                 try
                 {
-                    element = File.ReadAllBytes(path);
+                    logo = File.ReadAllBytes(path);
                 }
                 catch (System.Exception e)
                 {
-                    PluginContext.Log.DebugError(nameSettings + " printing error. " + e.Message, e);
+                    PluginContext.Log.DebugError(settingName + " printing error. " + e.Message, e);
                 }
             }
         }

@@ -476,27 +476,27 @@ namespace Brarovo.Front.Api.EfstaEs.Services.TransactionFactory
 
 			// Only lines of type Pos count toward taxes, so other line types such as discounts or
 			// comments never add to the array. One entry is made per distinct TaxGroup.
-			taxArray.AddRange(positions.Where(p => p.Type == PositionType.Pos).GroupBy(p => p.TaxGroup).Select(i =>
+			taxArray.AddRange(positions.Where(p => p.Type == PositionType.Pos).GroupBy(p => p.TaxGroup).Select(taxGroup =>
 			{
 				// Every tax group on a sale line must exist in the default tax items. An unknown
 				// group throws, which aborts the whole refund rather than sending a partial tax
 				// array.
-				FiscalRegisterTaxItem taxItem = SettingsHelpers.DefaultTaxItems.FirstOrDefault(t => t.TaxId == i.Key)
+				FiscalRegisterTaxItem taxItem = SettingsHelpers.DefaultTaxItems.FirstOrDefault(t => t.TaxId == taxGroup.Key)
 					?? throw new Exception(EfstaEsResources.TaxNotSpecified);
 
-				decimal iResultSum = i.Sum(pos => pos.ResultSum);
+				decimal groupSum = taxGroup.Sum(pos => pos.ResultSum);
 				// Tax is taken out of a tax-inclusive sum: rate × gross / (100 + rate), rounded to
 				// 2 places. Example: rate 23, gross 123.00 gives 23 × 123 / 123 = 23.00 tax and
 				// 100.00 excluding tax. Rounding is done once per tax group, not per line.
-				decimal iTax = Math.Round(taxItem.TaxPercent * iResultSum / (100 + taxItem.TaxPercent), 2);
+				decimal groupTax = Math.Round(taxItem.TaxPercent * groupSum / (100 + taxItem.TaxPercent), 2);
 
 				return new Tax
 				{
 					Percent = taxItem.TaxPercent.ToString(),
-					TaxAmount = iTax.ToMoneyString(),
-					ExcludingTaxAmount = (iResultSum - iTax).ToMoneyString(),
-					IncludingTaxAmount = iResultSum.ToMoneyString(),
-					TaxGroup = i.Key
+					TaxAmount = groupTax.ToMoneyString(),
+					ExcludingTaxAmount = (groupSum - groupTax).ToMoneyString(),
+					IncludingTaxAmount = groupSum.ToMoneyString(),
+					TaxGroup = taxGroup.Key
 				};
 			}));
 

@@ -13,7 +13,7 @@ namespace Brarovo.Front.Api.EfstaEs.DAL.Operations.Interfaces
     internal interface ICashRegisterStateOperator : IDisposable
     {
         CashRegisterState GetLastCashRegisterState();
-        CashRegisterState CreateOrUpdateCashRegisterState(Int32 sessionNumber, Decimal deltaCache, Decimal deltaTotalIncome);
+        CashRegisterState CreateOrUpdateCashRegisterState(Int32 sessionNumber, Decimal deltaCash, Decimal deltaTotalIncome);
         CashRegisterState GetCashRegisterState(Int32 sessionNumber);
     }
 }

@@ -33,7 +33,7 @@ namespace Brarovo.Front.Api.EfstaEs.Services.TransactionFactory.ItemFactory
             }
         }
 
-        public abstract IEnumerable<PositionLine> FromOrderItem(T compoundItem);
+        public abstract IEnumerable<PositionLine> FromOrderItem(T item);
 
         protected string GetTaxGroup(IProduct product)
         {
