@@ -11,10 +11,8 @@ namespace Brarovo.Front.Api.EfstaEs.CashRegister
         {
             PluginLog.StartMethod(PluginContext.Log);
 
-            var commands = new List<SupportedCommand>();
-
             // No extra commands are exposed.
-            return new QueryInfoResult(commands, false);
+            return new QueryInfoResult(new List<SupportedCommand>(), false);
         }
     }
 }

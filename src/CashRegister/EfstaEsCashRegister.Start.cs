@@ -50,7 +50,7 @@ namespace Brarovo.Front.Api.EfstaEs.CashRegister
             var terminal = RestaurantInfoManager.CurrentTerminal;
             var registerInfo = PluginContext.Operations.TryGetCashRegisterInfoById(deviceId);
 
-            var i = Environment.NewLine +
+            return Environment.NewLine +
                     "************************************************************" + Environment.NewLine +
                     "CompanyName          " + RestaurantInfoManager.GetCompanyName() + Environment.NewLine +
                     "Country              " + RestaurantInfoManager.CurrentRestaurant
@@ -77,7 +77,6 @@ namespace Brarovo.Front.Api.EfstaEs.CashRegister
                     RestaurantInfoManager.CurrentRestaurant.DepartmentCode + Environment.NewLine +
                     "TerminalName         " + terminal.Name + Environment.NewLine +
                     "************************************************************";
-            return i;
         }
     }
 }

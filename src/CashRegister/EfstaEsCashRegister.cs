@@ -191,8 +191,8 @@ namespace Brarovo.Front.Api.EfstaEs.CashRegister
             result.DocumentNumber = fiscalNumber;
             // transactionCompletion and its fiscal data are dereferenced without a null check,
             // even though the fiscal number lookup above is null-conditional.
-            result.SaleNumber = new int?(transactionCompletion.SequenceNumber);
-            result.BillNumber = new int?(billNumber);
+            result.SaleNumber = transactionCompletion.SequenceNumber;
+            result.BillNumber = billNumber;
             result.DocumentSign = transactionCompletion.FiscalData.Signature;
             PluginLog.DebugInfo(PluginContext.Log, Newtonsoft.Json.JsonConvert.SerializeObject(result, Newtonsoft.Json.Formatting.Indented));
             return result;

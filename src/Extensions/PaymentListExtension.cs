@@ -20,20 +20,13 @@ namespace Brarovo.Front.Api.EfstaEs.Extensions
         /// </summary>
         public static List<Payment> GetPaymentsList(this IEnumerable<ChequePayment> payments, Func<string, string> onEmptyPaymentRegisterId, bool isCash = false)
         {
-            var paymentList = new List<Payment>();
-
-            paymentList.AddRange(payments.Select(cp =>
+            return payments.Select(cp => new Payment
             {
-                return new Payment
-                {
-                    PaymentGroup = string.IsNullOrEmpty(cp.PaymentRegisterId) ? onEmptyPaymentRegisterId(cp.Name) : cp.PaymentRegisterId,
-                    Description = cp.Name,
-                    Amount = cp.Sum.ToMoneyString(),
-                    IsCash = isCash
-                };
-            }));
-
-            return paymentList;
+                PaymentGroup = string.IsNullOrEmpty(cp.PaymentRegisterId) ? onEmptyPaymentRegisterId(cp.Name) : cp.PaymentRegisterId,
+                Description = cp.Name,
+                Amount = cp.Sum.ToMoneyString(),
+                IsCash = isCash
+            }).ToList();
         }
 
 
@@ -44,22 +37,15 @@ namespace Brarovo.Front.Api.EfstaEs.Extensions
             IEfstaFactory factory = DIContainer.Instance.GetService<IEfstaFactory>();
             var crInfo = PluginContext.Operations.GetCashRegisterInfoById(factory.DeviceId);
 
-            var paymentList = new List<Payment>();
-
             // Only cash-kind items are kept, and only when isCash is true, so a call with isCash
             // false always returns an empty list.
-            paymentList.AddRange(payments.Where(payment => isCash && payment.Type.Kind == PaymentTypeKind.Cash).Select(cp =>
+            return payments.Where(payment => isCash && payment.Type.Kind == PaymentTypeKind.Cash).Select(cp => new Payment
             {
-                return new Payment
-                {
-                    PaymentGroup = GetPaymentGroup(crInfo, cp, onEmptyPaymentRegisterId),
-                    Description = cp.Type.Name,
-                    Amount = cp.Sum.ToMoneyString(),
-                    IsCash = isCash
-                };
-            }));
-
-            return paymentList;
+                PaymentGroup = GetPaymentGroup(crInfo, cp, onEmptyPaymentRegisterId),
+                Description = cp.Type.Name,
+                Amount = cp.Sum.ToMoneyString(),
+                IsCash = isCash
+            }).ToList();
         }
 
         // Матчинг System.IPaymentItem.Type на Api.Data.Device.(кассы).PaymentTypeToFiscalRegisterPaymentTypeIds

@@ -154,7 +154,7 @@ namespace Brarovo.Front.Api.EfstaEs.CashRegister.RegisterFactory
         /// </summary>
         internal static CashRegisterSettings CreateDefault()
         {
-            var result = new CashRegisterSettings
+            return new CashRegisterSettings
             {
                 FactoryCode = EfstaEsFactory.CodeName,
                 Description = EfstaEsFactory.CodeName,
@@ -172,8 +172,6 @@ namespace Brarovo.Front.Api.EfstaEs.CashRegister.RegisterFactory
                 FiscalRegisterTaxItems = DefaultTaxItems,
                 FiscalRegisterPaymentTypes = PaymentGroups,
             };
-
-            return result;
         }
 
         internal static string GetHost(this CashRegisterSettings settings)
@@ -237,11 +235,9 @@ namespace Brarovo.Front.Api.EfstaEs.CashRegister.RegisterFactory
             // example, items A Normal and B Lower give a TaxItems line ending in "A: Normal", then
             // an indented line "B: Lower".
             string taxItemsDescription = string.Join(Environment.NewLine + "                     ", settings.FiscalRegisterTaxItems.Select(t => t.TaxId + ": " + t.TaxName));
-            string diagnosticInfo;
-
             // Framed by lines of stars. Host and Port come from GetHost and GetPort, so their
             // defaults appear when those entries are missing.
-            diagnosticInfo = Environment.NewLine + "************************************************************" +
+            return Environment.NewLine + "************************************************************" +
             $"{Environment.NewLine}DeviceId             {settings.DeviceId}" +
             $"{Environment.NewLine}Code                 {settings.FactoryCode}" +
             $"{Environment.NewLine}FriendlyName         {settings.FriendlyName}" +
@@ -250,8 +246,6 @@ namespace Brarovo.Front.Api.EfstaEs.CashRegister.RegisterFactory
             $"{Environment.NewLine}Port                 {settings.GetPort()}" +
             Environment.NewLine + "TaxItems             " + taxItemsDescription +
             Environment.NewLine + "************************************************************";
-
-            return diagnosticInfo;
         }
     }
 }

@@ -42,9 +42,7 @@ namespace Brarovo.Front.Api.EfstaEs.DAL.Operations
 
     public CachedOperationEntityItem GetFirstCachedOperation()
     {
-      var operations = Context.CachedOperations.OrderBy(item => item.Index);
-      var firstOperation = operations.FirstOrDefault();
-      return firstOperation;
+      return Context.CachedOperations.OrderBy(item => item.Index).FirstOrDefault();
     }
 
     public void RemoveCachedOperation(int index)

@@ -77,14 +77,10 @@ namespace Brarovo.Front.Api.EfstaEs.Services.CashState
 
         private VerifierState GetCurrentState()
         {
-            var totalIncomeSum = GetTotalIncomeSum();
-
-            var state = new VerifierState
+            return new VerifierState
             {
-                TotalIncomeSum = totalIncomeSum
+                TotalIncomeSum = GetTotalIncomeSum()
             };
-
-            return state;
         }
 
         private static VerifierState GetStateBefore(IOperationDataContext operationDataContext)

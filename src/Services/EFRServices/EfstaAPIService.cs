@@ -84,9 +84,8 @@ namespace Brarovo.Front.Api.EfstaEs.Services.EFRServices
         public string LastTransactions()
         {
             var url = GetFullUrl("/find");
-            var extra = TakeTheLastTransactionFromTheLists;
             // Replaces any query already on the URL with the fixed transaction filter.
-            var builder = new UriBuilder(url) { Query = extra};
+            var builder = new UriBuilder(url) { Query = TakeTheLastTransactionFromTheLists };
             var request = PostRequest(builder.Uri, string.Empty, "GET");
             return GetResponse(request);
         }

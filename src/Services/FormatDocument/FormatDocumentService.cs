@@ -65,7 +65,7 @@ namespace Brarovo.Front.Api.EfstaEs.Services.FormatDocument
                 {
                     PluginContext.Log.Warn("Timeout occurred while waiting for bill registration event for OrderId: " +
                                            orderIdStr + ". Data might be incomplete.");
-                    PluginContext.Operations.AddWarningMessage(EfstaEsResources.TimeoutOccurred, "EFSTA [ES]");
+                    PluginContext.Operations.AddWarningMessage(EfstaEsResources.TimeoutOccurred, EfstaEsFactory.CodeName);
                     break;
                 }
 

@@ -472,11 +472,9 @@ namespace Brarovo.Front.Api.EfstaEs.Services.TransactionFactory
 		/// </summary>
 		private static List<Tax> GetTaxArray(List<PositionLine> positions)
 		{
-			var taxArray = new List<Tax>();
-
 			// Only lines of type Pos count toward taxes, so other line types such as discounts or
 			// comments never add to the array. One entry is made per distinct TaxGroup.
-			taxArray.AddRange(positions.Where(p => p.Type == PositionType.Pos).GroupBy(p => p.TaxGroup).Select(taxGroup =>
+			return positions.Where(p => p.Type == PositionType.Pos).GroupBy(p => p.TaxGroup).Select(taxGroup =>
 			{
 				// Every tax group on a sale line must exist in the default tax items. An unknown
 				// group throws, which aborts the whole refund rather than sending a partial tax
@@ -498,9 +496,7 @@ namespace Brarovo.Front.Api.EfstaEs.Services.TransactionFactory
 					IncludingTaxAmount = groupSum.ToMoneyString(),
 					TaxGroup = taxGroup.Key
 				};
-			}));
-
-			return taxArray;
+			}).ToList();
 		}
 
 		#endregion

@@ -43,8 +43,7 @@ namespace Brarovo.Front.Api.EfstaEs.Services.TransactionFactory.ItemFactory
             var result = new List<PositionLine>(1) {positionLine};
             // Component modifiers are passed on without a null check, so a component must always
             // supply a modifier collection.
-            var modifierPositions = _modifierPositionFactory.FromOrderItem(component.Modifiers);
-            result.AddRange(modifierPositions);
+            result.AddRange(_modifierPositionFactory.FromOrderItem(component.Modifiers));
             return result;
         }
 
