@@ -72,7 +72,7 @@ namespace Brarovo.Front.Api.EfstaEs.CashRegister
                     PrintDocument(printer, document, user);
                     // The printed document is passed on to the bill-registered event only after
                     // the print has been attempted.
-                    BeforeFormatDocumentHandler.SaveDocumentToBillRegisteredEvent(billTask, document);
+                    FormatDocumentService.SaveDocumentToBillRegisteredEvent(billTask, document);
                 }
             }
             catch(CheckTaxException ex)

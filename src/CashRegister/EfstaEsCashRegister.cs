@@ -56,7 +56,7 @@ namespace Brarovo.Front.Api.EfstaEs.CashRegister
         }
 
         private IStorage DbStorage { get; }
-        private IFormatDocumentService BeforeFormatDocumentHandler { get; }
+        private IFormatDocumentService FormatDocumentService { get; }
         private ITransactionFactory TransactionFactory { get; }
         private IDocumentLogoManager DocumentLogoManager { get; }
         private IEfstaAPIService APIService { get; }
@@ -85,7 +85,7 @@ namespace Brarovo.Front.Api.EfstaEs.CashRegister
             DeviceId = deviceId;
 
             DbStorage = serviceProvider.GetRequiredService<IStorage>();
-            BeforeFormatDocumentHandler = serviceProvider.GetRequiredService<IFormatDocumentService>();
+            FormatDocumentService = serviceProvider.GetRequiredService<IFormatDocumentService>();
             TransactionFactory = serviceProvider.GetRequiredService<ITransactionFactory>();
             DocumentLogoManager = serviceProvider.GetRequiredService<IDocumentLogoManager>();
             APIService = serviceProvider.GetRequiredService<IEfstaAPIService>();

@@ -140,11 +140,11 @@ namespace Brarovo.Front.Api.EfstaEs.DAL
       }
     }
 
-    public void CreatePaymentTransaction(Guid orderId, string transactionInfo, string documentJsn)
+    public void CreatePaymentTransaction(Guid orderId, string transactionInfo, string documentJson)
     {
       using (var dbOperator = new PaymentTransactionsOperator())
       {
-        ExecuteDatabaseOperation(() => { dbOperator.CreatePaymentTransaction(orderId, transactionInfo, documentJsn); });
+        ExecuteDatabaseOperation(() => { dbOperator.CreatePaymentTransaction(orderId, transactionInfo, documentJson); });
       }
     }
 
@@ -164,11 +164,11 @@ namespace Brarovo.Front.Api.EfstaEs.DAL
       }
     }
 
-    public void UpdatePaymentTransaction(Guid orderId, string JsonReceipt)
+    public void UpdatePaymentTransaction(Guid orderId, string jsonReceipt)
     {
       using (var dbOperator = new PaymentTransactionsOperator())
       {
-        ExecuteDatabaseOperation(() => { dbOperator.UpdatePaymentTransaction(orderId, JsonReceipt); });
+        ExecuteDatabaseOperation(() => { dbOperator.UpdatePaymentTransaction(orderId, jsonReceipt); });
       }
     }
 

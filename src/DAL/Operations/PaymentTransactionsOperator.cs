@@ -11,9 +11,9 @@ namespace Brarovo.Front.Api.EfstaEs.DAL.Operations
     /// Adding a second transaction for an order that already has one breaks the OrderId key and
     /// fails on save.
     /// </summary>
-    public void CreatePaymentTransaction(Guid orderId, string transactionInfo, string documentJsn)
+    public void CreatePaymentTransaction(Guid orderId, string transactionInfo, string documentJson)
     {
-      var dto = new PaymentTransactionEntityItem(orderId, transactionInfo, documentJsn);
+      var dto = new PaymentTransactionEntityItem(orderId, transactionInfo, documentJson);
       Context.PaymentTransactions.Add(dto);
       Context.SaveChanges();
     }
@@ -48,7 +48,7 @@ namespace Brarovo.Front.Api.EfstaEs.DAL.Operations
     /// <summary>
     /// A receipt is written only once; later calls leave an existing non-empty receipt as it is.
     /// </summary>
-    public void UpdatePaymentTransaction(Guid orderId, string JsonReceipt)
+    public void UpdatePaymentTransaction(Guid orderId, string jsonReceipt)
     {
       var transaction = GetPaymentTransaction(orderId);
       if (transaction == null)
@@ -56,7 +56,7 @@ namespace Brarovo.Front.Api.EfstaEs.DAL.Operations
       // Receipt is read through the host's custom data, not from this database row.
       if (!String.IsNullOrEmpty(transaction.Receipt))
         return;
-      transaction.Receipt = JsonReceipt;
+      transaction.Receipt = jsonReceipt;
       Context.SaveChanges();
     }
   }

@@ -9,9 +9,9 @@ namespace Brarovo.Front.Api.EfstaEs.DAL.Operations.Interfaces
 {
     internal interface IPaymentTransactionsOperator
     {
-        void CreatePaymentTransaction(Guid orderId, string transactionInfo, string documentJsn);
+        void CreatePaymentTransaction(Guid orderId, string transactionInfo, string documentJson);
         PaymentTransactionEntityItem GetPaymentTransaction(Guid orderId);
-        void UpdatePaymentTransaction(Guid orderId, string JsonReceipt);
+        void UpdatePaymentTransaction(Guid orderId, string jsonReceipt);
         void IncreasePaymentTransactionCopyCounter(Guid orderId);
         void RemovePaymentTransaction(Guid orderId);
     }
